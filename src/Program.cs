@@ -1,0 +1,18 @@
+using System;
+using System.Windows.Forms;
+
+namespace FreeVoiceConvert {
+internal static class Program {
+  public const int VERSION = 4;
+  /// <summary>
+  /// Fixed values shared by the application.
+  /// </summary>
+  public const string SITE = "https://voice-tool-site.example";
+  [STAThread]
+  static void Main() {
+    Application.EnableVisualStyles();
+    Application.SetCompatibleTextRenderingDefault(false);
+    Application.Run(new MainForm());
+  }
+}
+}
