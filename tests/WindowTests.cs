@@ -71,12 +71,9 @@ public class WindowTests {
     using (var f = Ui.Shown()) {
       var list = f.Get<ListBox>("lstClips");
       var bar = f.Get<ProgressBar>("bar");
-      Action fill = () => {
-        list.Items.Add("a.wav");
-        f.Set("outputs", new List<string> { "a.converted.wav" });
-        bar.Value = 500; f.Set("totalS", 60.0); f.Set("doneS", 30.0);
-      };
-      fill();
+      list.Items.Add("a.wav");
+      f.Set("outputs", new List<string> { "a.converted.wav" });
+      bar.Value = 500; f.Set("totalS", 60.0); f.Set("doneS", 30.0);
       f.Set("proc", new Process());
       f.ClickStep("newTask");
       Assert.Single(list.Items);
