@@ -221,7 +221,7 @@ namespace FreeVoiceConvert {
             btnDown.Click += delegate { Move(1); };
             btnGo.Click += delegate { if (proc != null) Stop(); else Convert(); };
             btnInstall.Click += delegate { Install(); };
-            btnShow.Click += delegate { if (outputs.Count > 0) Process.Start("explorer.exe", "/select,\"" + outputs[0] + "\""); };
+            btnShow.Click += delegate { if (outputs.Count > 0) Process.Start("explorer.exe", "/select,\"" + outputs[0] + "\"")?.Dispose(); };
             chkTop.CheckedChanged += delegate { TopMost = chkTop.Checked; SaveSettings(); };
             lnkVersion.LinkClicked += delegate { Process.Start("https://voice-tool.example"); };
             lstClips.DragEnter += delegate(object s, DragEventArgs e) { e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; };
@@ -310,15 +310,17 @@ namespace FreeVoiceConvert {
             // parsed there in arrival order.
             p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) BeginInvoke(new Action(() => Line(e.Data))); };
             p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) BeginInvoke(new Action(() => Line(e.Data))); };
-            // Exited is raised off the UI thread, so the handler is posted back with BeginInvoke
-            // before it touches controls or proc.
-            p.Exited += delegate { BeginInvoke(new Action(() => {
+            // Exited is raised off the UI thread and can come before the last output lines are
+            // read: WaitForExit waits for them, so their posts come before the handler's, which is
+            // posted back with BeginInvoke before it touches controls or proc.
+            p.Exited += delegate { p.WaitForExit(); BeginInvoke(new Action(() => {
                 int code = p.ExitCode;
                 // Only the process that currently owns the job slot clears it. Check and profile
                 // runs pass job: false and never touch proc, so their exit cannot end a conversion
                 // that is still running.
                 if (job && proc == p) { proc = null; Busy(false); }
                 done(code);
+                p.Dispose();
             })); };
             try {
                 p.Start();
@@ -389,7 +391,7 @@ namespace FreeVoiceConvert {
         }
 
         static void KillTree(int pid) { // taskkill reaches the ffmpeg / python children
-            try { Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + pid) { CreateNoWindow = true, UseShellExecute = false }); } catch { }
+            try { Process.Start(new ProcessStartInfo("taskkill", "/T /F /PID " + pid) { CreateNoWindow = true, UseShellExecute = false }).Dispose(); } catch { }
         }
 
         // The engine is ready once its own dependency check passes.
@@ -517,7 +519,7 @@ namespace FreeVoiceConvert {
             Py("run " + Q(path), delegate(int c) {
                 try { File.Delete(path); } catch { }
                 if (c == 0 && outputs.Count > 0)
-                    Process.Start("explorer.exe", "/select,\"" + outputs[0] + "\"");
+                    Process.Start("explorer.exe", "/select,\"" + outputs[0] + "\"")?.Dispose();
             });
         }
 

@@ -57,6 +57,8 @@ internal class SysMeters {
     // and returns without updating Gpu.
     if ((DateTime.Now - lastEngineScan).TotalSeconds > 10) {
       lastEngineScan = DateTime.Now;
+      // The counters of the last scan are released before they are replaced.
+      foreach (var c in gpuEngines.Concat(gpuMem)) c.Dispose();
       try {
         var cat = new PerformanceCounterCategory("GPU Engine");
         gpuEngines = cat.GetInstanceNames().Where(n => n.Contains("engtype_3D"))
@@ -77,11 +79,12 @@ internal class SysMeters {
   }
   static string Run(string exe, string args) {
     try {
-      var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true });
+      using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })) {
       string o = p.StandardOutput.ReadToEnd();
       // The output is read to the end before waiting, so the child cannot block on a full pipe.
       p.WaitForExit(3000);
       return p.ExitCode == 0 ? o : null;
+      }
     } catch { return null; }
   }
 }
