@@ -34,10 +34,10 @@ internal class Hair : Control {
     }
     // With invert set, the value is a free fraction, so warning colours follow 1 - value while the
     // bar length still follows value.
-    double vv = invert ? (1 - value) : value;
+    double used = invert ? (1 - value) : value;
     // Without warn the bar stays green; otherwise above 0.9 is red and above 0.7 is orange, e.g.
     // 0.8 gives orange.
-    Color c = !warn ? Color.LimeGreen : vv > 0.9 ? Color.Red : vv > 0.7 ? Color.Orange : Color.LimeGreen;
+    Color c = !warn ? Color.LimeGreen : used > 0.9 ? Color.Red : used > 0.7 ? Color.Orange : Color.LimeGreen;
     int y = Height - 3;
     using (var pen = new Pen(Color.FromArgb(60, 128, 128, 128)))
       g.DrawLine(pen, 0, y, Width - 1, y);

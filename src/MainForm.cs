@@ -96,12 +96,12 @@ namespace FreeVoiceConvert {
 
             // The top row: title, TOP, version, INSTALL.
 
-            var bar2 = Row();
-            bar2.Controls.Add(new Label { Text = "FREE VOICE CONVERT", AutoSize = true, Font = new Font("Consolas", 10f, FontStyle.Bold), Padding = new Padding(0, 6, 8, 0) });
-            bar2.Controls.Add(chkTop);
-            bar2.Controls.Add(lnkVersion);
-            bar2.Controls.Add(btnInstall);
-            main.Controls.Add(bar2);
+            var top = Row();
+            top.Controls.Add(new Label { Text = "FREE VOICE CONVERT", AutoSize = true, Font = new Font("Consolas", 10f, FontStyle.Bold), Padding = new Padding(0, 6, 8, 0) });
+            top.Controls.Add(chkTop);
+            top.Controls.Add(lnkVersion);
+            top.Controls.Add(btnInstall);
+            main.Controls.Add(top);
             main.Controls.Add(Line());
 
             // Step 1: the list is the screen; its buttons stay out of the way.
@@ -200,12 +200,12 @@ namespace FreeVoiceConvert {
 
             // Right click repeats the same actions.
 
-            var list = new ContextMenuStrip();
-            list.Items.Add("Move up", null, (s, e) => Move(-1));
-            list.Items.Add("Move down", null, (s, e) => Move(1));
-            list.Items.Add("Remove", null, (s, e) => btnRemove.PerformClick());
-            list.Items.Add("Remove all", null, (s, e) => lstClips.Items.Clear());
-            lstClips.ContextMenuStrip = list;
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("Move up", null, (s, e) => Move(-1));
+            menu.Items.Add("Move down", null, (s, e) => Move(1));
+            menu.Items.Add("Remove", null, (s, e) => btnRemove.PerformClick());
+            menu.Items.Add("Remove all", null, (s, e) => lstClips.Items.Clear());
+            lstClips.ContextMenuStrip = menu;
 
             // Wire up.
 
@@ -449,11 +449,11 @@ namespace FreeVoiceConvert {
                 // All output is read before WaitForExit, so a full pipe cannot block the child.
                 // Only the last line that starts with "[" is taken as the profile list, and any
                 // other text is ignored.
-                var json0 = p.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Trim().StartsWith("[")).ToList();
+                var lists = p.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Trim().StartsWith("[")).ToList();
                 p.WaitForExit();
                 // If no list line came back, the existing profiles and selection stay as they are.
-                if (json0.Count == 0) return;
-                profiles = json.Deserialize<List<Profile>>(json0.Last());
+                if (lists.Count == 0) return;
+                profiles = json.Deserialize<List<Profile>>(lists.Last());
             }
             // the box is hidden: first entry is used silently
             string keep = (cmbProfile.SelectedItem as Profile)?.id ?? savedProfile;
@@ -563,10 +563,10 @@ namespace FreeVoiceConvert {
                 double left = Math.Max(0, (totalS - doneS) / rate);
                 // The fraction of the job's wall time already spent, with a floor of 1 s to avoid
                 // dividing by zero at the start.
-                double frac2 = elapsed / Math.Max(elapsed + left, 1);
-                hLeft.Set(frac2, Clock(left));
-                hEnds.Set(frac2, (DateTime.Now.AddSeconds(left)).ToString("HH:mm"));
-                hRun.Set(frac2, Clock(elapsed));
+                double spent = elapsed / Math.Max(elapsed + left, 1);
+                hLeft.Set(spent, Clock(left));
+                hEnds.Set(spent, DateTime.Now.AddSeconds(left).ToString("HH:mm"));
+                hRun.Set(spent, Clock(elapsed));
                 // Media seconds per second times the clip frame rate gives frames per second. For
                 // example, a rate of 2 at 25 fps shows 50.0 fps.
                 hFps.Set(rate, string.Format("{0:0.0} fps", rate * fps));

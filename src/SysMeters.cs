@@ -46,11 +46,11 @@ internal class SysMeters {
     });
   }
   void ReadNvidia() {
-    var line = Run("nvidia-smi", "--query-gpu=utilization.gpu,memory.free,memory.total --format=csv,noheader,nounits")?.Split('\n')[0].Split(',');
-    if (line == null || line.Length < 3) return;
-    Gpu = double.Parse(line[0].Trim()) / 100;
-    VramFree = double.Parse(line[1].Trim()) * 1048576;
-    VramTotal = double.Parse(line[2].Trim()) * 1048576;
+    var fields = Run("nvidia-smi", "--query-gpu=utilization.gpu,memory.free,memory.total --format=csv,noheader,nounits")?.Split('\n')[0].Split(',');
+    if (fields == null || fields.Length < 3) return;
+    Gpu = double.Parse(fields[0].Trim()) / 100;
+    VramFree = double.Parse(fields[1].Trim()) * 1048576;
+    VramTotal = double.Parse(fields[2].Trim()) * 1048576;
   }
   void ReadCounters() {
     // Engine instances are rescanned every 10 seconds, and that pass only primes the new counters
