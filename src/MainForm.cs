@@ -52,7 +52,7 @@ namespace FreeVoiceConvert {
         readonly ProgressBar bar = new ProgressBar { Dock = DockStyle.Fill, Maximum = 1000 };
         readonly Label lblMsg = new Label { AutoSize = false, Dock = DockStyle.Fill, Text = "checking the engine", TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
         readonly TextBox txtLog = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = new Font("Consolas", 8f) };
-        readonly LinkLabel lnkVersion = new LinkLabel { Text = "v4", AutoSize = true };
+        readonly LinkLabel lnkVersion = new LinkLabel { Text = "v" + Program.VERSION, AutoSize = true };
         readonly Label lblPct = new Label { AutoSize = true, Font = new Font("Consolas", 10.5f, FontStyle.Bold), ForeColor = Color.ForestGreen, Padding = new Padding(0, 7, 10, 0) };
         readonly Hair hDone = new Hair("CONVERTED", false), hLeft = new Hair("TIME LEFT", false), hEnds = new Hair("ENDS AT", false), hRun = new Hair("RUNNING", false), hFps = new Hair("SPEED", false);
         readonly Hair hCpu = new Hair("CPU", true), hRam = new Hair("RAM FREE", true, true), hGpu = new Hair("GPU", true), hVram = new Hair("VRAM FREE", true, true);
@@ -356,7 +356,7 @@ namespace FreeVoiceConvert {
                     // steps. For example, 42.37 becomes 423, and anything outside the range is
                     // clamped. A value that cannot be converted throws, so the whole line goes to
                     // the log.
-                    if (v.TryGetValue("pct", out o)) bar.Value = Math.Max(0, Math.Min(1000, (int)(System.Convert.ToDouble(o) * 10)));
+                    if (v.TryGetValue("pct", out o)) bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(System.Convert.ToDouble(o) * 10)));
                     if (v.TryGetValue("msg", out o)) { lblMsg.Text = o.ToString(); lblMsg.ForeColor = SystemColors.ControlText; }
                     if (v.TryGetValue("error", out o)) { lblMsg.Text = o.ToString(); lblMsg.ForeColor = Color.Firebrick; }
                     if (v.TryGetValue("total_s", out o)) totalS = System.Convert.ToDouble(o);
