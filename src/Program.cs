@@ -2,11 +2,11 @@ using System;
 using System.Windows.Forms;
 
 namespace FreeVoiceConvert {
+/// <summary>
+/// Fixed values shared by the application.
+/// </summary>
 internal static class Program {
   public const int VERSION = 4;
-  /// <summary>
-  /// Fixed values shared by the application.
-  /// </summary>
   public const string SITE = "https://voice-tool-site.example";
   [STAThread]
   static void Main() {
