@@ -194,15 +194,15 @@ namespace FreeVoiceConvert {
 
             lstClips.KeyDown += delegate(object s, KeyEventArgs e) {
                 if (e.KeyCode == Keys.Delete) btnRemove.PerformClick();
-                else if (e.Alt && e.KeyCode == Keys.Up) { Move(-1); e.Handled = true; }
-                else if (e.Alt && e.KeyCode == Keys.Down) { Move(1); e.Handled = true; }
+                else if (e.Alt && e.KeyCode == Keys.Up) { MoveSelected(-1); e.Handled = true; }
+                else if (e.Alt && e.KeyCode == Keys.Down) { MoveSelected(1); e.Handled = true; }
             };
 
             // Right click repeats the same actions.
 
             var menu = new ContextMenuStrip();
-            menu.Items.Add("Move up", null, (s, e) => Move(-1));
-            menu.Items.Add("Move down", null, (s, e) => Move(1));
+            menu.Items.Add("Move up", null, (s, e) => MoveSelected(-1));
+            menu.Items.Add("Move down", null, (s, e) => MoveSelected(1));
             menu.Items.Add("Remove", null, (s, e) => btnRemove.PerformClick());
             menu.Items.Add("Remove all", null, (s, e) => lstClips.Items.Clear());
             lstClips.ContextMenuStrip = menu;
@@ -217,8 +217,8 @@ namespace FreeVoiceConvert {
                 // indices valid.
                 foreach (int i in lstClips.SelectedIndices.Cast<int>().OrderByDescending(x => x).ToList()) lstClips.Items.RemoveAt(i);
             };
-            btnUp.Click += delegate { Move(-1); };
-            btnDown.Click += delegate { Move(1); };
+            btnUp.Click += delegate { MoveSelected(-1); };
+            btnDown.Click += delegate { MoveSelected(1); };
             btnGo.Click += delegate { if (proc != null) Stop(); else Convert(); };
             btnInstall.Click += delegate { Install(); };
             btnShow.Click += delegate { if (outputs.Count > 0) Process.Start("explorer.exe", "/select,\"" + outputs[0] + "\"")?.Dispose(); };
@@ -279,7 +279,7 @@ namespace FreeVoiceConvert {
             return r;
         }
 
-        void Move(int d) {
+        void MoveSelected(int d) {
             // Only the first selected item moves. Moves past either end are ignored.
             int i = lstClips.SelectedIndex, j = i + d;
             if (i < 0 || j < 0 || j >= lstClips.Items.Count) return;
